@@ -14,6 +14,7 @@ using Amazon.S3.Model;
 using Talmevel.Cloud.Common;
 using Talmevel.Log.Application;
 using Talmevel.Settings;
+using Filter = Amazon.EC2.Model.Filter;
 
 namespace Talmevel.Aws
 {
@@ -22,6 +23,15 @@ namespace Talmevel.Aws
 	/// </summary>
 	public static class AwsHelpers
 	{
+		/// <summary>
+		/// Sets the SDK up once for every helper below.
+		/// </summary>
+		static AwsHelpers()
+		{
+			// SDK v4 leaves empty lists null, and this code counts on empty lists as v3 gave them.
+			AWSConfigs.InitializeCollections = true;
+		}
+
 		/// <summary>
 		/// Gets the tag from instance.
 		/// </summary>
@@ -232,7 +242,7 @@ namespace Talmevel.Aws
 
 				// The next request must carry this token, or it would return the first page again.
 				continuationToken = response.NextContinuationToken;
-			} while (response.IsTruncated);
+			} while (response.IsTruncated == true);
 
 			return result;
 		}

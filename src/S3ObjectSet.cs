@@ -40,7 +40,7 @@ namespace Talmevel.Aws
 		{
 			// Reuses the directory segment already stored for this directory, so entries in one
 			// directory share one backing string.
-			var tmpObjectName = this.ConvertToObjectName(s3Object.Key, s3Object.Size);
+			var tmpObjectName = this.ConvertToObjectName(s3Object.Key, s3Object.Size ?? 0);
 
 			var directoryName = tmpObjectName.DirectoryName;
 			this.directoryNames.Add(directoryName);
