@@ -34,12 +34,8 @@ namespace Talmevel.Aws.Tests
 			File.WriteAllText(CredentialsFile, string.Empty);
 			Environment.SetEnvironmentVariable("AWS_SHARED_CREDENTIALS_FILE", CredentialsFile);
 
-			moto = Start($"-m moto.server -H 127.0.0.1 -p {motoPort}", motoPort, null);
-			Metadata = Start($"instance_metadata.py {metadataPort}", metadataPort, info =>
-			{
-				info.Environment["AWS_ACCESS_KEY_ID"] = RoleAccessKey;
-				info.Environment["AWS_SECRET_ACCESS_KEY"] = RoleSecretKey;
-			});
+			moto = Start($"-m moto.server -H 127.0.0.1 -p {motoPort}", motoPort);
+			Metadata = Start($"instance_metadata.py {metadataPort}", metadataPort);
 		}
 
 		/// <summary>
@@ -81,12 +77,14 @@ namespace Talmevel.Aws.Tests
 		}
 
 		/// <summary>
-		/// Starts a Python server and waits up to a minute for it to listen on its port.
+		/// Starts a Python server, with the role's keys as its own, and waits up to a minute for it to listen on its port.
 		/// </summary>
-		private static Process Start(string arguments, int port, Action<ProcessStartInfo> configure)
+		private static Process Start(string arguments, int port)
 		{
 			var info = new ProcessStartInfo("python3", arguments) { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
-			configure?.Invoke(info);
+			// The metadata stand-in hands these out; moto takes any keys.
+			info.Environment["AWS_ACCESS_KEY_ID"] = RoleAccessKey;
+			info.Environment["AWS_SECRET_ACCESS_KEY"] = RoleSecretKey;
 			var process = Process.Start(info);
 			// The servers log every request; reading their output keeps their pipes from filling.
 			process.BeginOutputReadLine();
